@@ -1,0 +1,91 @@
+using HarmonyLib;
+using UnityEngine;
+
+namespace DalriTia
+{
+    // Tira a poeira de colocar pe\u00E7a e mexer no terreno, s\u00F3 com martelo, enxada ou cultivador na m\u00E3o.
+    internal static class Dust
+    {
+        /// <summary>
+        /// When false, InHand always returns false and no effect is turned off.
+        /// </summary>
+        internal static bool Enabled = true;
+
+        private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> RightRef =
+            AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_rightItem");
+
+        // As tr\u00EAs ferramentas, pelo nome do item.
+        private static bool InHand()
+        {
+            // Checked first, so turning it off stops all muting.
+            if (!Enabled)
+                return false;
+            Player me = Player.m_localPlayer;
+            if (me == null)
+                return false;
+            // Reads only the right-hand item, so a tool in the left hand does not count.
+            ItemDrop.ItemData item = RightRef(me);
+            if (item == null || item.m_shared == null)
+                return false;
+            string name = item.m_shared.m_name;
+            // Matches the localization tokens, not the display names.
+            return name == "$item_hammer" || name == "$item_hoe" || name == "$item_cultivator";
+        }
+
+        // Desliga s\u00F3 os efeitos visuais (vfx_) da lista; o resto fica.
+        private static void Mute(EffectList list)
+        {
+            if (list == null || list.m_effectPrefabs == null)
+                return;
+            foreach (EffectList.EffectData data in list.m_effectPrefabs)
+            {
+                if (data == null || !data.m_enabled)
+                    continue;
+                if (data.m_prefab == null || !data.m_prefab.name.StartsWith("vfx_"))
+                    continue;
+                // This changes the list in place, and nothing in this file turns the entry back
+                // on. A piece or terrain operation keeps its dust disabled for later uses, even
+                // without a tool in hand.
+                data.m_enabled = false;
+                Debug.Log("[QOL TORDETOR] [Dust] efeito desligado: " + data.m_prefab.name);
+            }
+        }
+
+        // Prefix do PlacePiece, que l\u00EA m_placeEffect da pe\u00E7a e o cria: desligado antes, nem
+        // nasce.
+        [HarmonyPatch(typeof(Player), "PlacePiece")]
+        [HarmonyPrefix]
+        private static void OnPiece(Piece piece)
+        {
+            try
+            {
+                // Muting happens in the prefix, so the effect is already off when PlacePiece
+                // spawns it.
+                if (piece != null && InHand())
+                    Mute(piece.m_placeEffect);
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogWarning("[QOL TORDETOR] [Dust] falha na pe\u00E7a: " + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Same rule for terrain changes made with the hoe or cultivator.
+        /// </summary>
+        [HarmonyPatch(typeof(TerrainOp), "OnPlaced")]
+        [HarmonyPrefix]
+        private static void OnGround(TerrainOp __instance)
+        {
+            try
+            {
+                if (__instance != null && InHand())
+                    Mute(__instance.m_onPlacedEffect);
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogWarning("[QOL TORDETOR] [Dust] falha no terreno: " + e.Message);
+            }
+        }
+    }
+}
