@@ -63,7 +63,7 @@ internal static class Equipment
     /// </summary>
     private static readonly System.Reflection.MethodInfo Changed =
         AccessTools.Method(typeof(Inventory), "Changed");
-    private static readonly object[] ChangedArgs = { null };
+    private static readonly object[] ChangedArgs = { false, false };
 
     /// <summary>
     /// Written by every EnsureSize call, even with a null inventory. Later calls pass it back in to

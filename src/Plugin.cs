@@ -481,6 +481,7 @@ public class Plugin : BaseUnityPlugin
     PatchSafe(harmony, typeof(Grave));
     PatchSafe(harmony, typeof(ChestCrafting));
     PatchSafe(harmony, typeof(Pets));
+    PatchSafe(harmony, typeof(Potion));
   }
 
   /// <summary>
@@ -517,6 +518,7 @@ public class Plugin : BaseUnityPlugin
     SmelterBox.Tick(Time.deltaTime);
     Pets.Tick();
     Hoe.Tick();
+    Potion.Tick();
     Deposit.Tick(Time.deltaTime);
     UpdateExploration();
     Equipment.EnsurePanel(equipSlots.Value, foodGap.Value);
