@@ -39,6 +39,8 @@ internal static class World
         Add<Game>();
         Add<ZoneSystem>();
         Add<MessageHud>();
+        // A new frame a second on, so no per-frame or timed cache of an earlier test is read.
+        Engine.Step(1f);
     }
 
     internal static List<string> Messages => MessageHud.instance.m_messages;
