@@ -507,6 +507,7 @@ public class Player : Humanoid
     /// <summary>A recipe becomes known once the player has held one of each of its materials.</summary>
     private void UpdateKnownRecipesList()
     {
+        if (ObjectDB.instance == null) return;
         foreach (Recipe recipe in ObjectDB.instance.m_recipes)
             if (recipe.m_enabled && recipe.m_item != null && HaveRequirements(recipe, true, 0))
                 m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);

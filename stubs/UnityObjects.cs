@@ -306,13 +306,14 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
+        /// <summary>This object first, then its children depth first, skipping inactive ones unless asked.</summary>
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) return default;
             T mine = GetComponent<T>();
             if (mine != null) return mine;
             foreach (Transform child in t.children)
             {
+                if (!includeInactive && !child.gameObject.activeSelf) continue;
                 T found = child.gameObject.GetComponentInChildren<T>(includeInactive);
                 if (found != null) return found;
             }

@@ -42,7 +42,7 @@ public class InventoryTests
         p.EquipItem(chest);
         Assert.Equal(new Vector2i(0, 4), helmet.m_gridPos);
         Assert.Equal(new Vector2i(1, 4), chest.m_gridPos);
-        Assert.Empty(World.Warnings);
+        Assert.Equal(new string[0], World.Warnings);
         p.UnequipItem(chest);
         Assert.Equal(new Vector2i(0, 0), chest.m_gridPos);
 

@@ -29,7 +29,6 @@ internal static class World
             Plugin = Host.Load(Path.Combine(Path.GetTempPath(), "dalritia-tests-" + Guid.NewGuid().ToString("N")));
         }
         Engine.NewScene();
-        Warnings.Clear();
         UnityEngine.Random.Fixed = 0.99f;
         ZDOMan.s_sessionID = 1L;
         prefabs = new GameObject("prefabs");
@@ -41,6 +40,7 @@ internal static class World
         Add<MessageHud>();
         // A new frame a second on, so no per-frame or timed cache of an earlier test is read.
         Engine.Step(1f);
+        Warnings.Clear();
     }
 
     internal static List<string> Messages => MessageHud.instance.m_messages;
