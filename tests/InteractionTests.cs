@@ -16,6 +16,7 @@ public class InteractionTests
         Assert.False(TextInput.IsVisible());
         Assert.True(p.Interact(sign.gameObject, false, true));
         Assert.True(TextInput.IsVisible());
+        using (World.Setting("Interact", "SignRequiresShift", false)) Assert.True(p.Interact(sign.gameObject, false, false));
     }
 
     [Fact]
@@ -23,9 +24,7 @@ public class InteractionTests
     {
         World.Start();
         Player p = World.NewPlayer();
-        ItemDrop.ItemData hammer = World.Give(p, World.Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1));
-        hammer.m_shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
-        p.EquipItem(hammer);
+        World.Hammer(p);
         World.Add<GameCamera>();
         World.Gui();
         Container chest = World.Add<Container>();

@@ -260,9 +260,7 @@ public class SkillTests
     {
         World.Start();
         Player p = World.NewPlayer();
-        ItemDrop.ItemData hammer = World.Give(p, World.Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1));
-        hammer.m_shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
-        p.EquipItem(hammer);
+        ItemDrop.ItemData hammer = World.Hammer(p);
         p.UseStamina(10f);
         Assert.Equal(50f, p.GetStamina());
         Assert.Equal(0f, p.GetBuildStamina());
@@ -355,11 +353,13 @@ public class SkillTests
         Player p = World.NewPlayer(new Vector3(0f, 29f, 0f));
         p.m_lastGroundTouch = 1f;
         p.m_body.linearVelocity = new Vector3(0f, -2f, 0f);
+        World.Give(p, egg);
         p.GetInventory().AddItem(gemada, 1);
-        p.ConsumeItem(p.GetInventory(), p.GetInventory().GetAllItems().Single());
+        p.ConsumeItem(p.GetInventory(), p.GetInventory().GetAllItems().Last());
         Assert.True(p.GetSEMan().HaveStatusEffect("DalriTiaGemadaDivina".GetStableHashCode()));
         Engine.Step();
         Engine.Step();
         Assert.Equal(30.05f, p.transform.position.y, 3);
+        Assert.True(p.IsRecipeKnown("Gemada Divina"));
     }
 }

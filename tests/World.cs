@@ -113,6 +113,15 @@ internal static class World
         return player.GetInventory().GetAllItems().FindLast(i => i.m_dropPrefab == item.gameObject);
     }
 
+    /// <summary>A hammer in the player's right hand, so the player is in place mode.</summary>
+    internal static ItemDrop.ItemData Hammer(Player player)
+    {
+        ItemDrop.ItemData hammer = Give(player, Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1));
+        hammer.m_shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
+        player.EquipItem(hammer);
+        return hammer;
+    }
+
     /// <summary>Sets a setting as its file would, pushes it to the features, and puts it back on dispose.</summary>
     internal static IDisposable Setting<T>(string section, string key, T value)
     {

@@ -275,8 +275,7 @@ public class WorldTests
     {
         World.Start();
         Player p = World.NewPlayer();
-        ItemDrop.ItemData hammer = World.Give(p, World.Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1));
-        hammer.m_shared.m_name = "$item_hammer";
+        ItemDrop.ItemData hammer = World.Hammer(p);
         ItemDrop.ItemData axe = World.Give(p, World.Item("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1));
         foreach (ItemDrop.ItemData tool in new[] { axe, hammer })
         {
