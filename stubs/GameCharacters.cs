@@ -407,7 +407,6 @@ public class Player : Humanoid
     }
 
     public void SetMaxEitr(float eitr, bool flashBar) => m_maxEitr = eitr;
-    public float GetMaxEitr() => m_maxEitr;
 
     public bool TryGetUniqueKeyValue(string key, out string value) => m_customData.TryGetValue(key, out value);
     public void AddUniqueKeyValue(string key, string value) => m_customData[key] = value;

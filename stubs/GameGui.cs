@@ -16,13 +16,11 @@ public class InventoryGui : MonoBehaviour
     {
         public Recipe Recipe { get; }
         public ItemDrop.ItemData ItemData { get; }
-        public bool CanCraft { get; }
 
-        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData itemData, bool canCraft)
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData itemData)
         {
             Recipe = recipe;
             ItemData = itemData;
-            CanCraft = canCraft;
         }
     }
 
@@ -105,7 +103,7 @@ public class InventoryGui : MonoBehaviour
     }
 
     private void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
-        => m_availableRecipes.Add(new RecipeDataPair(recipe, item, canCraft));
+        => m_availableRecipes.Add(new RecipeDataPair(recipe, item));
 
     public void SetRecipe(int index) => m_selectedRecipe = m_availableRecipes[index];
 
@@ -327,10 +325,8 @@ public class Chat : MonoBehaviour
     public class WorldTextInstance
     {
         public GameObject m_go;
-        public Vector3 m_position;
         public float m_timer;
         public TMP_Text m_textMeshField;
-        public Talker.Type m_type;
         public string m_name;
         public string m_text;
     }
@@ -379,7 +375,7 @@ public class Chat : MonoBehaviour
         GameObject label = new GameObject("worldtext", typeof(RectTransform), typeof(TextMeshProUGUI));
         WorldTextInstance shown = new WorldTextInstance
         {
-            m_go = label, m_position = position, m_type = type, m_name = user.Name, m_text = text,
+            m_go = label, m_name = user.Name, m_text = text,
             m_textMeshField = label.GetComponent<TMP_Text>()
         };
         shown.m_textMeshField.text = user.Name + ": " + text;
@@ -397,8 +393,6 @@ public class Minimap : MonoBehaviour
         public string m_name;
         public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save;
-        public long m_ownerID;
     }
 
     public static Minimap instance;
@@ -474,7 +468,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, Splatform.PlatformUserID author)
     {
-        PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_save = save, m_ownerID = ownerID };
+        PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos };
         m_pins.Add(pin);
         return pin;
     }
@@ -527,8 +521,6 @@ public class TextInput : MonoBehaviour
         m_queuedSign = sign;
         m_visible = true;
     }
-
-    public void Hide() => m_visible = false;
 }
 
 public class Menu : MonoBehaviour

@@ -284,18 +284,6 @@ public class Inventory
         return moved;
     }
 
-    public void Save(ZPackage pkg)
-    {
-        pkg.Write(m_inventory.Count);
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
-            pkg.Write(item.m_stack);
-            pkg.Write(item.m_gridPos.x);
-            pkg.Write(item.m_gridPos.y);
-        }
-    }
-
     /// <summary>Puts each saved item back at its saved slot if the grid has it, else anywhere.</summary>
     public void Load(ZPackage pkg)
     {

@@ -96,12 +96,10 @@ public class ZDO
     public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
     public bool IsOwner() => owner == ZDOMan.GetSessionID();
-    public Vector3 GetPosition() => position;
     public void SetPosition(Vector3 pos) => position = pos;
 
     public int GetInt(int hash, int defaultValue = 0) => ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public float GetFloat(int hash, float defaultValue = 0f) => floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => longs.TryGetValue(hash, out long v) ? v : defaultValue;
@@ -159,21 +157,16 @@ public class ZPackage
     }
 
     public void Write(int v) => writer.Write(v);
-    public void Write(long v) => writer.Write(v);
     public void Write(float v) => writer.Write(v);
-    public void Write(bool v) => writer.Write(v);
     public void Write(string v) => writer.Write(v ?? "");
     public void Write(Vector3 v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); }
 
     public int ReadInt() => reader.ReadInt32();
-    public long ReadLong() => reader.ReadInt64();
     public float ReadSingle() => reader.ReadSingle();
-    public bool ReadBool() => reader.ReadBoolean();
     public string ReadString() => reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
 
     public int GetPos() => (int)stream.Position;
-    public void SetPos(int pos) => stream.Position = pos;
     public int Size() => (int)stream.Length;
     public byte[] GetArray() => stream.ToArray();
 }

@@ -344,8 +344,6 @@ public class TerrainComp : MonoBehaviour
         m_modifiedPaint = new bool[m_hmap.VertexCount];
     }
 
-    public Heightmap GetHeightmap() => m_hmap;
-
     public static TerrainComp FindTerrainCompiler(Vector3 pos)
     {
         foreach (TerrainComp comp in FindObjectsOfType<TerrainComp>())

@@ -15,7 +15,6 @@ namespace UnityEngine.Events
         [NonSerialized] private List<UnityAction> listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke()
         {
@@ -29,7 +28,6 @@ namespace UnityEngine.Events
         [NonSerialized] private List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke(T0 arg)
         {
@@ -59,8 +57,6 @@ namespace UnityEngine.UI
     [Serializable]
     public struct ColorBlock
     {
-        public Color normalColor;
-        public Color highlightedColor;
     }
 
     public class Selectable : Behaviour
@@ -70,7 +66,6 @@ namespace UnityEngine.UI
         public Transition transition = Transition.ColorTint;
         public ColorBlock colors;
         public Graphic targetGraphic;
-        public bool interactable = true;
     }
 
     public class Button : Selectable
@@ -113,7 +108,6 @@ namespace TMPro
         public OnChangeEvent onValueChanged = new OnChangeEvent();
         public int characterLimit;
         public Graphic placeholder;
-        public TMP_Text textComponent;
 
         public bool isFocused { get; private set; }
 
