@@ -265,9 +265,9 @@ namespace DalriTia
                 ok = probe;
                 probe *= 2;
             }
-            probe = Mathf.Min(probe, Cap);
-            // Bisection between a fitting `ok` and a failing or capped `probe`. If 10 fits and 11
-            // doesn't: 2, 4 and 8 fit, 16 fails, then 12 fails, 10 fits, 11 fails, giving 10.
+            probe = Mathf.Min(probe, Cap + 1);
+            // Bisection between a fitting `ok` and a failing `probe`, or one past Cap. If 10 fits
+            // and 11 doesn't: 2, 4 and 8 fit, 16 fails, then 12 fails, 10 fits, 11 fails, giving 10.
             while (ok + 1 < probe)
             {
                 int middle = (ok + probe) / 2;

@@ -358,6 +358,20 @@ public class InventoryTests
         gui.UpdateRecipe(p, 5f);
         Assert.Equal(3, Count(p.GetInventory(), arrow));
         Assert.Equal(4, Count(p.GetInventory(), wood));
+        World.Give(p, wood, 36);
+        using (World.Setting("CraftAmount", "MaxAmount", 6))
+        {
+            gui.Show(null);
+            gui.SetRecipe(0);
+            gui.UpdateRecipe(p, 0.1f);
+            for (int i = 0; i < 9; i++) more.onClick.Invoke();
+            gui.UpdateRecipe(p, 0.1f);
+            Assert.Equal(6, gui.m_multiCraftAmount);
+            gui.OnCraftPressed();
+            gui.UpdateRecipe(p, 5f);
+        }
+        Assert.Equal(9, Count(p.GetInventory(), arrow));
+        Assert.Equal(28, Count(p.GetInventory(), wood));
     }
 
     [Fact]
