@@ -389,7 +389,7 @@ namespace DalriTia
                 ZNetView view = View(chest);
                 if (view == null || !view.IsValid() || !view.IsOwner())
                     notOwner = true;
-                else
+                else if (MayTake(chest, sender))
                     removed = TakeFrom(chest, name, amount, quality);
             }
             catch (Exception e)
@@ -404,6 +404,24 @@ namespace DalriTia
             {
                 Debug.LogWarning("[QOL TORDETOR] falha ao responder pedido de baú: " + e.Message);
             }
+        }
+
+        // The owner serves only the sender's own character, within Range of the chest and allowed
+        // by its privacy: public, or private and built by that player.
+        private static bool MayTake(Container chest, long sender)
+        {
+            foreach (Player player in Player.GetAllPlayers())
+            {
+                ZNetView view = player.GetComponent<ZNetView>();
+                if (view == null || !view.IsValid() || view.GetZDO().GetOwner() != sender)
+                    continue;
+                if (Flat(chest.transform.position, player.transform.position) > Range)
+                    return false;
+                Piece piece = chest.GetComponent<Piece>();
+                return chest.m_privacy == Container.PrivacySetting.Public
+                    || chest.m_privacy == Container.PrivacySetting.Private && piece != null && piece.GetCreator() == player.GetPlayerID();
+            }
+            return false;
         }
 
         private static int TakeFrom(Container chest, string name, int amount, int quality)

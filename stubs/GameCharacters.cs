@@ -367,7 +367,10 @@ public class Player : Humanoid
     }
 
     public string GetPlayerName() => m_playerName;
-    public long GetPlayerID() => Game.instance != null ? Game.instance.GetPlayerProfile().GetPlayerID() : 0L;
+    /// <summary>Another peer's character carries its player's id in its world object.</summary>
+    public long GetPlayerID() => m_nview != null && m_nview.IsValid() && !m_nview.IsOwner() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID)
+        : Game.instance != null ? Game.instance.GetPlayerProfile().GetPlayerID() : 0L;
+    public static List<Player> GetAllPlayers() => GetAllCharacters().OfType<Player>().ToList();
     public Skills GetSkills() => m_skills;
     public List<Food> GetFoods() => m_foods;
     public int GetComfortLevel() => m_comfortLevel;

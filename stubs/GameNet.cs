@@ -78,6 +78,7 @@ public static class ZDOVars
     public static readonly int s_startTime = "StartTime".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_text = "text".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
 }
 
 /// <summary>One networked world object: position, owner and a separate table per value type.</summary>

@@ -293,6 +293,26 @@ public class InventoryTests
         Assert.Equal(1, p.GetInventory().CountItems("$item_swordiron"));
         Assert.Equal(0, Count(p.GetInventory(), wood));
         Assert.Equal(2, ZRoutedRpc.instance.m_sent.Count(s => s.Method == "DalriTia_ChestTake"));
+
+        // This peer owns a private chest: peer 7's character is served only while it built the
+        // chest and stands in reach.
+        Container mine = Chest(new Vector3(0f, 0f, 10f), (wood, 5));
+        mine.m_privacy = Container.PrivacySetting.Private;
+        Piece piece = mine.gameObject.AddComponent<Piece>();
+        GameObject other = new GameObject("Player");
+        other.transform.position = new Vector3(0f, 0f, 20f);
+        ZDO body = other.AddComponent<ZNetView>().GetZDO();
+        body.SetOwner(7L);
+        body.Set(ZDOVars.s_playerID, 999L);
+        other.AddComponent<Player>();
+        ZDOID id = mine.GetComponent<ZNetView>().GetZDO().m_uid;
+        foreach ((long creator, float z, int left) in new[] { (998L, 20f, 5), (999L, 70f, 5), (999L, 20f, 3) })
+        {
+            piece.SetCreator(creator);
+            other.transform.position = new Vector3(0f, 0f, z);
+            ZRoutedRpc.instance.Deliver(7L, id, "DalriTia_ChestTake", "$item_wood", 2, -1, 50);
+            Assert.Equal(left, Count(mine.GetInventory(), wood));
+        }
     }
 
     [Fact]
