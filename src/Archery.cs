@@ -60,7 +60,7 @@ namespace DalriTia
 
         [HarmonyPatch(typeof(Attack), "FireProjectileBurst")]
         [HarmonyPrefix]
-        private static void AimBefore(Character ___m_character, ItemDrop.ItemData ___m_weapon, out float __state)
+        private static void AimBefore(Attack __instance, Character ___m_character, ItemDrop.ItemData ___m_weapon, out float __state)
         {
             // NaN means nothing was changed, so the postfix leaves accuracy alone. It is set
             // before the try, so an early return or exception still leaves that mark.
@@ -68,9 +68,9 @@ namespace DalriTia
             try
             {
                 if (!IsLocalBow(___m_character, ___m_weapon)) return;
-                // m_attack sits in the shared item data, so the change reaches every copy of this
-                // bow. That is why the postfix puts the old value back once the burst is fired.
-                Attack attack = ___m_weapon.m_shared.m_attack;
+                // The running attack is its own copy of the bow's attack and fires with its own
+                // spread. The postfix puts the old value back once the burst is fired.
+                Attack attack = __instance;
                 __state = attack.m_projectileAccuracy;
                 // Moves the spread toward its minimum. Factor 0.5 with bonus 1 lands halfway;
                 // Clamp01 keeps it between the two values.
@@ -85,10 +85,10 @@ namespace DalriTia
 
         [HarmonyPatch(typeof(Attack), "FireProjectileBurst")]
         [HarmonyPostfix]
-        private static void AimAfter(ItemDrop.ItemData ___m_weapon, float __state)
+        private static void AimAfter(Attack __instance, float __state)
         {
-            if (float.IsNaN(__state) || ___m_weapon == null) return;
-            ___m_weapon.m_shared.m_attack.m_projectileAccuracy = __state;
+            if (float.IsNaN(__state)) return;
+            __instance.m_projectileAccuracy = __state;
         }
     }
 }

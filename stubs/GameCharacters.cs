@@ -86,8 +86,8 @@ public class Attack
 
     public float GetAttackStamina() => m_attackStamina;
 
-    /// <summary>Fires the projectiles with the weapon's current spread.</summary>
-    public void FireProjectileBurst() => m_lastSpread = m_weapon.m_shared.m_attack.m_projectileAccuracy;
+    /// <summary>Fires the projectiles with this running attack's spread.</summary>
+    public void FireProjectileBurst() => m_lastSpread = m_projectileAccuracy;
 }
 
 public class Skills : MonoBehaviour

@@ -223,18 +223,14 @@ public class SkillTests
         World.Level(p, Skills.SkillType.Bows, 60f);
         ItemDrop.ItemData bow = World.Give(p, World.Item("Bow", ItemDrop.ItemData.ItemType.Bow, 1));
         bow.m_shared.m_skillType = Skills.SkillType.Bows;
-        Attack attack = bow.m_shared.m_attack;
-        attack.m_drawStaminaDrain = 10f;
-        attack.m_attackStamina = 10f;
-        attack.m_projectileAccuracy = 10f;
-        attack.m_projectileAccuracyMin = 2f;
-        attack.m_character = p;
-        attack.m_weapon = bow;
+        bow.m_shared.m_attack.m_drawStaminaDrain = 10f;
+        // The attack being fired is a copy of the bow's, apart from the bow's own.
+        Attack attack = new Attack { m_attackStamina = 10f, m_projectileAccuracyMin = 2f, m_character = p, m_weapon = bow };
         Assert.Equal(7f, bow.GetDrawStaminaDrain(), 3);
         Assert.Equal(7f, attack.GetAttackStamina(), 3);
         attack.FireProjectileBurst();
         Assert.Equal(5.2f, attack.m_lastSpread, 3);
-        Assert.Equal(10f, attack.m_projectileAccuracy);
+        Assert.Equal((10f, 10f), (attack.m_projectileAccuracy, bow.m_shared.m_attack.m_projectileAccuracy));
 
         ItemDrop.ItemData sword = World.Give(p, World.Item("Sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1));
         sword.m_shared.m_attack.m_drawStaminaDrain = 10f;
