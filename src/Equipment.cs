@@ -479,7 +479,8 @@ internal static class Equipment
     [HarmonyPostfix]
     private static void FreeSlots(Inventory __instance, ref int __result)
     {
-        if (!IsPlayerInv(__instance))
+        // With the switch off the grid has no reserved row, and the count stays the game's.
+        if (!IsPlayerInv(__instance) || __instance.GetHeight() <= Row)
             return;
         // Every empty cell in the reserved row is taken off the game's count. A reserved row with
         // 4 items on width 10 subtracts 6.

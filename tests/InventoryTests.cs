@@ -99,7 +99,7 @@ public class InventoryTests
             Engine.Step();
             p.DropInvalidItems();
             Assert.Equal((8, 4), (bag.GetWidth(), bag.GetHeight()));
-            Assert.Equal(2, bag.NrOfItems());
+            Assert.Equal((2, 30), (bag.NrOfItems(), bag.GetEmptySlots()));
             Assert.All(bag.GetAllItems(), i => Assert.True(i.m_gridPos.x < 8 && i.m_gridPos.y < 4));
         }
     }
