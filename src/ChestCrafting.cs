@@ -37,6 +37,7 @@ namespace DalriTia
         private static readonly Dictionary<string, int> counts = new();
         private static int countsFrame = -1;
         private static readonly Dictionary<string, int> credit = new();
+        private static readonly Dictionary<string, int> kept = new();
         private static readonly Dictionary<string, ItemDrop> prefabs = new();
         private static readonly Dictionary<int, Request> requests = new();
         private static readonly List<int> finished = new();
@@ -263,10 +264,22 @@ namespace DalriTia
                 foreach (KeyValuePair<string, int> owed in credit)
                 {
                     if (owed.Value > 0 && prefabs.TryGetValue(owed.Key, out ItemDrop prefab) && prefab != null)
+                    {
+                        // What finds no room in the bag stays owed, and is given back on a later
+                        // frame.
+                        if (!player.GetInventory().CanAddItem(prefab.m_itemData, owed.Value))
+                        {
+                            kept[owed.Key] = owed.Value;
+                            continue;
+                        }
                         player.GetInventory().AddItem(prefab.gameObject.name, owed.Value, 1, 0, 0L, "", false, false);
+                    }
                 }
             }
             credit.Clear();
+            foreach (KeyValuePair<string, int> owed in kept)
+                credit[owed.Key] = owed.Value;
+            kept.Clear();
             countsFrame = -1;
         }
 

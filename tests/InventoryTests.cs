@@ -271,6 +271,17 @@ public class InventoryTests
         Assert.Equal(0, Count(p.GetInventory(), wood));
         Assert.Equal(1, Count(chest.GetInventory(), wood));
         Assert.Equal(1, p.GetInventory().CountItems("$item_swordiron"));
+
+        // A craft cancelled while the bag is full keeps what it took until a slot frees up.
+        World.Give(p, wood, 5);
+        gui.OnCraftPressed();
+        World.Give(p, World.Item("Stone", stack: 1), 39);
+        Traverse.Create(gui).Field("m_craftTimer").SetValue(-1f);
+        Engine.Step();
+        Assert.Equal((0, 0), (Count(p.GetInventory(), wood), Count(chest.GetInventory(), wood)));
+        p.GetInventory().RemoveItem("$item_stone", 1, -1, true);
+        Engine.Step();
+        Assert.Equal(6, Count(p.GetInventory(), wood));
     }
 
     [Fact]
