@@ -589,6 +589,8 @@ public class Plugin : BaseUnityPlugin
 
   void UpdateClock()
   {
+    // Switched off, the text is hidden until it is switched back on.
+    if (clock != null) clock.gameObject.SetActive(clockEnabled.Value);
     if (!clockEnabled.Value || Hud.instance == null || EnvMan.instance == null) return;
 
     if (clock == null)
