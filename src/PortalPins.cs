@@ -107,7 +107,8 @@ namespace DalriTia
         private static string KeyOf(Vector3 p)
         {
             // Example: (12.6, 40, -3.4) gives "13;-3".
-            return Mathf.RoundToInt(p.x) + ";" + Mathf.RoundToInt(p.z);
+            return Mathf.RoundToInt(p.x).ToString(CultureInfo.InvariantCulture) + ";"
+                + Mathf.RoundToInt(p.z).ToString(CultureInfo.InvariantCulture);
         }
 
         [HarmonyPatch(typeof(TeleportWorld), nameof(TeleportWorld.SetText))]
