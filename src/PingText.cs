@@ -85,7 +85,8 @@ namespace DalriTia
             line.SetPosition(1, position + Vector3.up * BeamHeight);
             line.startWidth = BeamWidth;
             line.endWidth = BeamWidth;
-            line.material = new Material(shader);
+            Material material = new Material(shader);
+            line.material = material;
             line.material.color = Color.white;
             line.startColor = new Color(1f, 1f, 1f, 0.9f);
             line.endColor = new Color(1f, 1f, 1f, 0.1f);
@@ -98,6 +99,7 @@ namespace DalriTia
                 yield return null;
             }
             if (go != null) UnityEngine.Object.Destroy(go);
+            UnityEngine.Object.Destroy(material);
         }
     }
 
