@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -13,6 +14,9 @@ namespace DalriTia
 
         private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> RightRef =
             AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_rightItem");
+
+        // Entries Mute turned off, turned back on once the game has made the effect.
+        private static readonly List<EffectList.EffectData> muted = new List<EffectList.EffectData>();
 
         // As tr\u00EAs ferramentas, pelo nome do item.
         private static bool InHand()
@@ -43,12 +47,19 @@ namespace DalriTia
                     continue;
                 if (data.m_prefab == null || !data.m_prefab.name.StartsWith("vfx_"))
                     continue;
-                // This changes the list in place, and nothing in this file turns the entry back
-                // on. A piece or terrain operation keeps its dust disabled for later uses, even
-                // without a tool in hand.
+                // This changes the list in place, so Unmute turns the entry back on after the
+                // call, for later uses without a tool in hand.
                 data.m_enabled = false;
+                muted.Add(data);
                 Debug.Log("[QOL TORDETOR] [Dust] efeito desligado: " + data.m_prefab.name);
             }
+        }
+
+        private static void Unmute()
+        {
+            foreach (EffectList.EffectData data in muted)
+                data.m_enabled = true;
+            muted.Clear();
         }
 
         // Prefix do PlacePiece, que l\u00EA m_placeEffect da pe\u00E7a e o cria: desligado antes, nem
@@ -70,6 +81,10 @@ namespace DalriTia
             }
         }
 
+        [HarmonyPatch(typeof(Player), "PlacePiece")]
+        [HarmonyPostfix]
+        private static void AfterPiece() => Unmute();
+
         /// <summary>
         /// Same rule for terrain changes made with the hoe or cultivator.
         /// </summary>
@@ -87,5 +102,9 @@ namespace DalriTia
                 Debug.LogWarning("[QOL TORDETOR] [Dust] falha no terreno: " + e.Message);
             }
         }
+
+        [HarmonyPatch(typeof(TerrainOp), "OnPlaced")]
+        [HarmonyPostfix]
+        private static void AfterGround() => Unmute();
     }
 }

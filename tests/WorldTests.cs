@@ -277,7 +277,7 @@ public class WorldTests
         Player p = World.NewPlayer();
         ItemDrop.ItemData hammer = World.Hammer(p);
         ItemDrop.ItemData axe = World.Give(p, World.Item("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1));
-        foreach (ItemDrop.ItemData tool in new[] { axe, hammer })
+        foreach (ItemDrop.ItemData tool in new[] { hammer, axe })
         {
             Piece piece = World.Prefab("piece_wall", typeof(Piece)).GetComponent<Piece>();
             piece.m_placeEffect.m_effectPrefabs = new[]
@@ -287,7 +287,7 @@ public class WorldTests
             };
             p.EquipItem(tool);
             p.PlacePiece(piece, Vector3.zero, Quaternion.identity, false);
-            Assert.Equal((tool == axe, true), (piece.m_placeEffect.m_effectPrefabs[0].m_enabled, piece.m_placeEffect.m_effectPrefabs[1].m_enabled));
+            Assert.Equal((tool == axe, true), (GameObject.Find("vfx_Place_wood(Clone)") != null, GameObject.Find("sfx_build_hammer_wood(Clone)") != null));
         }
     }
 }
