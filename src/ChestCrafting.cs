@@ -420,7 +420,7 @@ namespace DalriTia
         }
 
         // The owner serves only the sender's own character, within Range of the chest and allowed
-        // by its privacy: public, or private and built by that player.
+        // by its privacy.
         private static bool MayTake(Container chest, long sender)
         {
             foreach (Player player in Player.GetAllPlayers())
@@ -430,9 +430,7 @@ namespace DalriTia
                     continue;
                 if (Flat(chest.transform.position, player.transform.position) > Range)
                     return false;
-                Piece piece = chest.GetComponent<Piece>();
-                return chest.m_privacy == Container.PrivacySetting.Public
-                    || chest.m_privacy == Container.PrivacySetting.Private && piece != null && piece.GetCreator() == player.GetPlayerID();
+                return Opens(chest, player.GetPlayerID());
             }
             return false;
         }
@@ -569,11 +567,17 @@ namespace DalriTia
                 return false;
             if (c.m_checkGuardStone && !PrivateArea.CheckAccess(c.transform.position, 0f, false, false))
                 return false;
+            return Opens(c, Game.instance.GetPlayerProfile().GetPlayerID());
+        }
+
+        // The chest's privacy for one player: public, or private and built by that player.
+        private static bool Opens(Container c, long playerID)
+        {
             switch (c.m_privacy)
             {
                 case Container.PrivacySetting.Private:
                     Piece piece = c.GetComponent<Piece>();
-                    return piece != null && piece.GetCreator() == Game.instance.GetPlayerProfile().GetPlayerID();
+                    return piece != null && piece.GetCreator() == playerID;
                 case Container.PrivacySetting.Public:
                     return true;
                 default:
