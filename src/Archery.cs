@@ -70,11 +70,10 @@ namespace DalriTia
                 if (!IsLocalBow(___m_character, ___m_weapon)) return;
                 // The running attack is its own copy of the bow's attack and fires with its own
                 // spread. The postfix puts the old value back once the burst is fired.
-                Attack attack = __instance;
-                __state = attack.m_projectileAccuracy;
+                __state = __instance.m_projectileAccuracy;
                 // Moves the spread toward its minimum. Factor 0.5 with bonus 1 lands halfway;
                 // Clamp01 keeps it between the two values.
-                attack.m_projectileAccuracy = Mathf.Lerp(attack.m_projectileAccuracy, attack.m_projectileAccuracyMin,
+                __instance.m_projectileAccuracy = Mathf.Lerp(__instance.m_projectileAccuracy, __instance.m_projectileAccuracyMin,
                     Mathf.Clamp01(Factor * AccuracyBonus));
             }
             catch (Exception e)
