@@ -50,7 +50,7 @@ namespace DalriTia
             {
                 return amount;
             }
-            float factor = 1f - ((Character)Local).GetSkillFactor(Skill) * MaxDiscount;
+            float factor = 1f - Local.GetSkillFactor(Skill) * MaxDiscount;
             return Round(amount * factor);
         }
 
