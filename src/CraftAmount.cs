@@ -25,8 +25,8 @@ namespace DalriTia
         /// Keys are built once per gui. A later Show on the same gui only resets the choice.
         /// </summary>
         private static InventoryGui built;
-        private static UnityEngine.UI.Button less;
-        private static UnityEngine.UI.Button more;
+        private static Button less;
+        private static Button more;
         private static Recipe current;
 
         internal static bool Enabled = true;
@@ -180,7 +180,7 @@ namespace DalriTia
             try
             {
                 if (!Enabled || __instance == null || less == null || built != __instance) return;
-                if (CraftTimer.Invoke(__instance) >= 0f)
+                if (CraftTimer(__instance) >= 0f)
                 {
                     // A craft is in progress: the keys stay hidden until it ends.
                     Show(false);
@@ -208,7 +208,7 @@ namespace DalriTia
                 __instance.m_multiCraftAmount = several ? amount : vanillaAmount;
                 // The multi-craft flag follows the choice, so it is cleared as soon as the amount
                 // drops back to 1.
-                TouchMulti.Invoke(__instance) = several;
+                TouchMulti(__instance) = several;
             }
             catch (Exception err)
             {
