@@ -47,7 +47,7 @@ internal static class FoodSlots
                 return;
 
             // The three food columns of the reserved row, left to right.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Equipment.FoodCount; i++)
             {
                 var item = inv.GetItemAt(Equipment.FoodColumn(i), Equipment.Row);
                 if (item != null && Equipment.IsFood(item) && !IsActive(foods, item) && p.CanEat(item, false))

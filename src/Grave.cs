@@ -28,8 +28,8 @@ internal static class Grave
             if (__instance.GetComponent<TombStone>() == null)
                 return;
             // A grave's box keeps at least the rows the grid uses (Row + 1).
-            if (__instance.m_width < 10)
-                __instance.m_width = 10;          // the mod's grid width
+            if (__instance.m_width < Equipment.Width)
+                __instance.m_width = Equipment.Width;
             // Only ever raised. With Row 4, the height is at least 5.
             if (__instance.m_height < Equipment.Row + 1)
                 __instance.m_height = Equipment.Row + 1;
