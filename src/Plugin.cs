@@ -18,7 +18,7 @@ public class Plugin : BaseUnityPlugin
   /// Changing one means the other places no longer agree with it, so the seven must stay distinct
   /// from each other and from the game's own skill types.
   /// </summary>
-  const Skills.SkillType Skill = (Skills.SkillType)715293104;
+  const Skills.SkillType AgilitySkill = (Skills.SkillType)715293104;
   const Skills.SkillType ExploreSkill = (Skills.SkillType)715293105;
   const Skills.SkillType MiningSkill = (Skills.SkillType)715293106;
   const Skills.SkillType VitalitySkill = (Skills.SkillType)715293107;
@@ -548,7 +548,7 @@ public class Plugin : BaseUnityPlugin
     Equipment.EnsureSize(local.GetInventory(), equipSlots.Value);
     Stamina.Tick(local);
 
-    float factor = local.GetSkillFactor(Skill);
+    float factor = local.GetSkillFactor(AgilitySkill);
     // For example, factor 0.5 with MaxSpeedBonus 0.3 gives 1.15, so a captured run speed of 7
     // becomes 8.05. Walk, jog and run all share the same multiplier.
     float speed = 1f + factor * maxSpeed.Value;
@@ -632,7 +632,7 @@ public class Plugin : BaseUnityPlugin
   [HarmonyPostfix]
   static void RegisterSkills(List<Skills.SkillDef> ___m_skills)
   {
-    AddSkill(___m_skills, Skill, "Agility", Skills.SkillType.Run, "Running and jumping increase movement speed, jump height and fall resistance.");
+    AddSkill(___m_skills, AgilitySkill, "Agility", Skills.SkillType.Run, "Running and jumping increase movement speed, jump height and fall resistance.");
     AddSkill(___m_skills, ExploreSkill, "Exploration", Skills.SkillType.Sneak, "Uncovering new map increases your discovery radius.");
     AddSkill(___m_skills, MiningSkill, "Mining", Skills.SkillType.Pickaxes, "Fewer hits per ore, with a chance to shatter the whole vein in one strike.");
     AddSkill(___m_skills, VitalitySkill, "Vitality", Skills.SkillType.Blocking, "Recovering health trains the body, raising maximum health and stamina.");
@@ -663,7 +663,7 @@ public class Plugin : BaseUnityPlugin
   static void KeepOnLoad(Skills.SkillType __0, ref bool __result)
   {
     // The |= only ever widens validity, so a vanilla skill's result is never changed.
-    __result |= __0 == Skill || __0 == ExploreSkill || __0 == MiningSkill || __0 == VitalitySkill
+    __result |= __0 == AgilitySkill || __0 == ExploreSkill || __0 == MiningSkill || __0 == VitalitySkill
       || __0 == WoodSkill || __0 == CraftSkill || __0 == StrengthSkill;
   }
 
@@ -677,7 +677,7 @@ public class Plugin : BaseUnityPlugin
   static void GainXp(Skills __instance, Skills.SkillType __0)
   {
     if (__0 == Skills.SkillType.Run || __0 == Skills.SkillType.Jump)
-      __instance.RaiseSkill(Skill, xpRate.Value);
+      __instance.RaiseSkill(AgilitySkill, xpRate.Value);
     if (Strength.IsEffortSkill(__0))
       Strength.Effort();
   }
@@ -688,7 +688,7 @@ public class Plugin : BaseUnityPlugin
   {
     if (__0.m_hitType != HitData.HitType.Fall || __instance != Player.m_localPlayer) return;
 
-    float factor = __instance.GetSkillFactor(Skill);
+    float factor = __instance.GetSkillFactor(AgilitySkill);
     // Clamped at zero so that a MaxFallDamageReduction above 1 cannot turn fall damage negative.
     float reduction = Mathf.Max(0f, 1f - factor * maxFall.Value);
     // The fall reduction is divided again by the jump multiplier, so a stronger jump does not mean
