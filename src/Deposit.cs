@@ -9,15 +9,15 @@ using UnityEngine.UI;
 
 namespace DalriTia
 {
-    // Guardar nos ba\u00FAs. O bot\u00E3o do Valheim empilha o que est\u00E1 na mochila; o nosso empilha nos ba\u00FAs
-    // ao alcance e, com um item na m\u00E3o, s\u00F3 nos que j\u00E1 o t\u00EAm.
+    // Guardar nos baús. O botão do jogo empilha o que está na mochila; o nosso empilha nos baús
+    // ao alcance e, com um item na mão, só nos que já o têm.
     internal static class Deposit
     {
         /// <summary>
         /// Fallback size of the click area, used only when the measured rect of the copy is 1 pixel
         /// or less on an axis.
         /// </summary>
-        private static readonly Vector2 Area = new Vector2(68f, 72f); // reserva da \u00E1rea de clique
+        private static readonly Vector2 Area = new Vector2(68f, 72f); // reserva da área de clique
         /// <summary>
         /// Gap between the bottom edge of the first grid row and the top of the column.
         /// </summary>
@@ -25,7 +25,7 @@ namespace DalriTia
         /// <summary>
         /// Added to the armor box height to get the row step.
         /// </summary>
-        private const float Gap   = 12f; // o que resta entre um bot\u00E3o e o de baixo
+        private const float Gap   = 12f; // o que resta entre um botão e o de baixo
 
         /// <summary>
         /// Applied after the stash field is placed, in panel units converted through
@@ -68,7 +68,7 @@ namespace DalriTia
 
         private const string Caption = "Stash";
 
-        // O item que estava na m\u00E3o quando o bot\u00E3o foi apertado.
+        // O item que estava na mão quando o botão foi apertado.
         private static ItemDrop.ItemData chosen;
         internal static ItemDrop.ItemData Chosen { get { return chosen; } }
 
@@ -83,7 +83,7 @@ namespace DalriTia
         /// </summary>
         private static readonly object[] NoDrag = new object[] { null, null, 1 };
 
-        // As casas da grade da mochila: a primeira d\u00E1 a linha de cima da coluna.
+        // As casas da grade da mochila: a primeira dá a linha de cima da coluna.
         private static readonly AccessTools.FieldRef<InventoryGrid, List<InventoryElement>> Elements =
             AccessTools.FieldRefAccess<InventoryGrid, List<InventoryElement>>("m_elements");
 
@@ -92,7 +92,7 @@ namespace DalriTia
         /// </summary>
         private static readonly Vector3[] corners = new Vector3[4];
 
-        // O \u00EDcone do ba\u00FA de madeira, se a cena j\u00E1 tem o prefab.
+        // O ícone do baú de madeira, se a cena já tem o prefab.
         private static Sprite Icon()
         {
             ZNetScene scene = ZNetScene.instance;
@@ -101,7 +101,7 @@ namespace DalriTia
             return piece != null ? piece.m_icon : null;
         }
 
-        // Troca o escudo da c\u00F3pia pelo ba\u00FA e o n\u00FAmero da armadura pelo r\u00F3tulo.
+        // Troca o escudo da cópia pelo baú e o número da armadura pelo rótulo.
         private static void Dress(Transform stash)
         {
             Transform mark = stash.Find("armor_icon");
@@ -113,17 +113,17 @@ namespace DalriTia
                 image.preserveAspect = true;
             }
             else
-                Debug.Log("[QOL TORDETOR-UI] [Deposit] sem \u00EDcone do ba\u00FA; o campo fica com o escudo");
+                Debug.Log("[QOL TORDETOR-UI] [Deposit] sem ícone do baú; o campo fica com o escudo");
 
             Transform label = stash.Find("ac_text");
             TMP_Text text = label != null ? label.GetComponent<TMP_Text>() : null;
             if (text != null)
                 text.text = Caption;
             else
-                Debug.Log("[QOL TORDETOR-UI] [Deposit] o campo n\u00E3o tem ac_text; fica sem texto");
+                Debug.Log("[QOL TORDETOR-UI] [Deposit] o campo não tem ac_text; fica sem texto");
         }
 
-        // \u00C1rea de clique transparente sobre o campo: a c\u00F3pia da armadura n\u00E3o tem bot\u00E3o.
+        // Área de clique transparente sobre o campo: a cópia da armadura não tem botão.
         private static void Hit(RectTransform stash)
         {
             var go = new GameObject("DalriTiaStashHit", typeof(RectTransform), typeof(Image), typeof(Button));
@@ -166,7 +166,7 @@ namespace DalriTia
             t.position += panel.TransformVector(new Vector3(0f, y - high, 0f));
         }
 
-        // A caixa filha direta do painel que cont\u00E9m o texto; nula se o texto j\u00E1 \u00E9 filho do painel.
+        // A caixa filha direta do painel que contém o texto; nula se o texto já é filho do painel.
         private static RectTransform Holder(TMP_Text text, RectTransform panel)
         {
             var start = text != null ? text.transform : null;
@@ -203,7 +203,7 @@ namespace DalriTia
             if (armor == null)
                 return;
 
-            // O passo \u00E9 a altura da caixa da armadura mais a folga.
+            // O passo é a altura da caixa da armadura mais a folga.
             Edges(armor, panel, out high, out low);
             // Example: if the armor box is 60 high, the step is 72, so trash sits at top-72, stash
             // at top-144 and weight at top-216.
@@ -213,7 +213,7 @@ namespace DalriTia
             int line = 1;
             if (trash != null)
                 Drop(trash, panel, top - step * line++);
-            // s\u00F3 se estiver ligado: desligado, o campo some e n\u00E3o ocupa linha.
+            // só se estiver ligado: desligado, o campo some e não ocupa linha.
             if (stash != null && stash.gameObject.activeSelf)
             {
                 Drop(stash, panel, top - step * line++);
@@ -225,7 +225,7 @@ namespace DalriTia
                 Drop(weight, panel, top - step * line);
         }
 
-        // A cada quadro com a janela aberta; um erro desliga a arruma\u00E7\u00E3o para n\u00E3o repetir o aviso.
+        // A cada quadro com a janela aberta; um erro desliga a arrumação para não repetir o aviso.
         private static void Arrange()
         {
             // After one failure, layout stops for good, so the warning is not repeated every
@@ -271,11 +271,11 @@ namespace DalriTia
             {
                 // Any error clears the whole run so the timers cannot stay stuck above zero.
                 Lower();
-                Debug.LogWarning("[QOL TORDETOR] falha ao guardar nos ba\u00FAs: " + e.Message);
+                Debug.LogWarning("[QOL TORDETOR] falha ao guardar nos baús: " + e.Message);
             }
         }
 
-        // Na abertura da janela: copia a caixa da armadura para o campo de guardar, com o \u00EDcone do ba\u00FA.
+        // Na abertura da janela: copia a caixa da armadura para o campo de guardar, com o ícone do baú.
         [HarmonyPatch(typeof(InventoryGui), "Show")]
         [HarmonyPostfix]
         private static void Build(InventoryGui __instance)
@@ -299,7 +299,7 @@ namespace DalriTia
                     if (!complained)
                     {
                         complained = true;
-                        Debug.LogWarning("[QOL TORDETOR] [Deposit] campo n\u00E3o montado: painel=" + (player != null) + " armadura=" + (armor != null));
+                        Debug.LogWarning("[QOL TORDETOR] [Deposit] campo não montado: painel=" + (player != null) + " armadura=" + (armor != null));
                     }
                     return;
                 }
@@ -333,7 +333,7 @@ namespace DalriTia
             }
         }
 
-        // O item que a m\u00E3o segura, se veio da mochila do jogador.
+        // O item que a mão segura, se veio da mochila do jogador.
         private static ItemDrop.ItemData Picked(InventoryGui gui)
         {
             Player me = Player.m_localPlayer;
@@ -352,7 +352,7 @@ namespace DalriTia
             return inv != null && inv.ContainsItemByName(item.m_shared.m_name);
         }
 
-        // Empilha nos ba\u00FAs ao alcance, do mais perto ao mais longe; com um item na m\u00E3o, s\u00F3 nos que j\u00E1 o t\u00EAm.
+        // Empilha nos baús ao alcance, do mais perto ao mais longe; com um item na mão, só nos que já o têm.
         private static void Run()
         {
         try
@@ -397,7 +397,7 @@ namespace DalriTia
                 chest.StackAll();
             }
             chests.Clear();
-            if (targets.Count == 0) // nada no alcance: a janela curta aguardava um dep\u00F3sito que n\u00E3o vinha
+            if (targets.Count == 0) // nada no alcance: a janela curta aguardava um depósito que não vinha
             {
                 // With no targets, nothing would be counted, so the "none" message is shown now
                 // and the run ends.
@@ -408,11 +408,11 @@ namespace DalriTia
         catch (Exception e)
         {
             Lower();
-            Debug.LogWarning("[QOL TORDETOR] falha ao guardar nos ba\u00FAs: " + e.Message);
+            Debug.LogWarning("[QOL TORDETOR] falha ao guardar nos baús: " + e.Message);
         }
         }
 
-        // Silencia a mensagem do jogo nos ba\u00FAs alcan\u00E7ados; a soma sai numa mensagem s\u00F3.
+        // Silencia a mensagem do jogo nos baús alcançados; a soma sai numa mensagem só.
         [HarmonyPatch(typeof(Inventory), "StackAll")]
         [HarmonyPrefix]
         private static void Quiet(Inventory __instance, ref bool message)
@@ -440,7 +440,7 @@ namespace DalriTia
             moved = 0;
         }
 
-        // Este invent\u00E1rio \u00E9 de um dos ba\u00FAs da corrida em andamento.
+        // Este inventário é de um dos baús da corrida em andamento.
         internal static bool Owns(Inventory inventory)
         {
             // False once guard reaches zero or after Lower clears targets.

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace DalriTia
 {
-    // Tira a poeira de colocar pe\u00E7a e mexer no terreno, s\u00F3 com martelo, enxada ou cultivador na m\u00E3o.
+    // Tira a poeira de colocar peça e mexer no terreno, só com martelo, enxada ou cultivador na mão.
     internal static class Dust
     {
         /// <summary>
@@ -18,7 +18,7 @@ namespace DalriTia
         // Entries Mute turned off, turned back on once the game has made the effect.
         private static readonly List<EffectList.EffectData> muted = new List<EffectList.EffectData>();
 
-        // As tr\u00EAs ferramentas, pelo nome do item.
+        // As três ferramentas, pelo nome do item.
         private static bool InHand()
         {
             // Checked first, so turning it off stops all muting.
@@ -36,7 +36,7 @@ namespace DalriTia
             return name == "$item_hammer" || name == "$item_hoe" || name == "$item_cultivator";
         }
 
-        // Desliga s\u00F3 os efeitos visuais (vfx_) da lista; o resto fica.
+        // Desliga só os efeitos visuais (vfx_) da lista; o resto fica.
         private static void Mute(EffectList list)
         {
             if (list == null || list.m_effectPrefabs == null)
@@ -62,7 +62,7 @@ namespace DalriTia
             muted.Clear();
         }
 
-        // Prefix do PlacePiece, que l\u00EA m_placeEffect da pe\u00E7a e o cria: desligado antes, nem
+        // Prefix do PlacePiece, que lê m_placeEffect da peça e o cria: desligado antes, nem
         // nasce.
         [HarmonyPatch(typeof(Player), "PlacePiece")]
         [HarmonyPrefix]
@@ -77,7 +77,7 @@ namespace DalriTia
             }
             catch (System.Exception e)
             {
-                Debug.LogWarning("[QOL TORDETOR] [Dust] falha na pe\u00E7a: " + e.Message);
+                Debug.LogWarning("[QOL TORDETOR] [Dust] falha na peça: " + e.Message);
             }
         }
 
