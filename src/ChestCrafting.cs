@@ -72,8 +72,7 @@ namespace DalriTia
                 ZNetView view = View(__instance);
                 if (view == null)
                     return;
-                Container chest = __instance;
-                view.Register<string, int, int, int>(RpcTake, (sender, name, amount, quality, id) => OnTake(chest, sender, name, amount, quality, id));
+                view.Register<string, int, int, int>(RpcTake, (sender, name, amount, quality, id) => OnTake(__instance, sender, name, amount, quality, id));
                 view.Register<int, int, bool>(RpcTook, OnTook);
             }
             catch (Exception e)
